@@ -1,0 +1,12 @@
+/*
+ * Declares Adjustment2, an unsafe delegate taking source and destination ColorBgra pointers and a
+ * count.
+ */
+using System.Runtime.CompilerServices;
+using System.Runtime.Intrinsics;
+using System.Runtime.Intrinsics.X86;
+using PaintDotNet;
+
+namespace Tortara.PaintDotNetEffects;
+
+public unsafe delegate void Adjustment2(ColorBgra* source, ColorBgra* destination, int count);

@@ -1,0 +1,5 @@
+using PaintDotNet;
+
+namespace Tortara.PaintDotNetEffects
+{
+}
