@@ -4,6 +4,8 @@ using Tortara.PaintDotNetEffects;
 
 namespace Tortara.PaintDotNetEffects.Gradient
 {
+    using Layer = System.Func<int, System.Func<int, ColorBgra>>;
+
     [PluginSupportInfo(typeof(GradientEffect))]
     public class GradientEffect : SmartEffect
     {
@@ -14,6 +16,18 @@ namespace Tortara.PaintDotNetEffects.Gradient
         private SmartDoubleProperty horizontalMidpoint;
         private SmartDoubleProperty verticalMidpoint;
         private SmartBooleanProperty useDithering;
+
+        public GradientEffect()
+            : base("Gradient", null, "Render", EffectFlags.Configurable)
+        {
+            this.topLeft = new SmartColorProperty("Top Left");
+            this.topRight = new SmartColorProperty("Top Right");
+            this.bottomLeft = new SmartColorProperty("Bottom Left");
+            this.bottomRight = new SmartColorProperty("Bottom Right");
+            this.horizontalMidpoint = new SmartDoubleProperty("Horizontal Midpoint") { MinValue = -1, MaxValue = 1 };
+            this.verticalMidpoint = new SmartDoubleProperty("Vertical Midpoint") { MinValue = -1, MaxValue = 1 };
+            this.useDithering = new SmartBooleanProperty("Use Dithering") { DefaultValue = true };
+        }
 
         protected override Layer LayerToRender
         {

@@ -2,6 +2,7 @@
  * Holds a packed BGRA value, alpha in the top byte, as an immutable struct that ColorBgra converts
  * to implicitly by copying its bits; A and IsFullyTransparent read that top byte.
  */
+using PaintDotNet;
 using PaintDotNet.Effects;
 using System.Drawing;
 using System.Runtime.CompilerServices;
@@ -26,5 +27,9 @@ namespace Tortara.PaintDotNetEffects
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public static implicit operator Color(ColorBgra colorBgra)
             => new Color(colorBgra.Bgra);
+
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        public static implicit operator ColorBgra(Color color)
+            => ColorBgra.FromUInt32(color.Bgra);
     }
 }

@@ -15,6 +15,11 @@ namespace Tortara.PaintDotNetEffects
     {
         private Func<int, Func<int, ColorBgra>> _toRender;
 
+        protected SmartEffect(string name, Image image, string submenuName)
+            : this(name, image, submenuName, 0)
+        {
+        }
+
         protected SmartEffect(string name, Image image, string submenuName, EffectFlags flags)
             : base(name, image, submenuName, flags)
         {

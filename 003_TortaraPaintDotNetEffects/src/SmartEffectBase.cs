@@ -12,6 +12,7 @@ using PaintDotNet.Effects;
 using PaintDotNet.IndirectUI;
 using PaintDotNet.PropertySystem;
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -215,6 +216,21 @@ namespace Tortara.PaintDotNetEffects
             catch
             {
             }
+        }
+
+        /// <summary>
+        /// The message box needs the host's main window as its owner, so this polls once a second
+        /// until that window exists.
+        /// </summary>
+        private static async Task<NativeWindow> GetNativeWindowAsync()
+        {
+            IntPtr handle;
+            while ((handle = Process.GetCurrentProcess().MainWindowHandle) == IntPtr.Zero)
+                await Task.Delay(1000);
+
+            var window = new NativeWindow();
+            window.AssignHandle(handle);
+            return window;
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]

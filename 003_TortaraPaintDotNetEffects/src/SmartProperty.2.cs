@@ -236,38 +236,4 @@ namespace Tortara.PaintDotNetEffects
             return new BooleanProperty(Name, DefaultValue, ReadOnly);
         }
     }
-
-    public class SmartStringProperty : SmartProperty<string>
-    {
-        public SmartStringProperty(string name)
-            : base(name)
-        {
-        }
-
-        public int? MaxLength { get; set; }
-
-        public bool? Multiline { get; set; }
-
-        public override Property ToProperty()
-        {
-            return new StringProperty(
-                Name,
-                DefaultValue,
-                MaxLength ?? 32767,
-                ReadOnly);
-        }
-
-        public override void Configure(ControlInfo info)
-        {
-            base.Configure(info);
-            if (Multiline != null)
-            {
-                info.SetPropertyControlValue(Name,
-                    ControlInfoPropertyNames.Multiline,
-                    Multiline.Value);
-            }
-        }
-    }
-
-    public delegate ColorBgra Adjustment(ColorBgra source);
 }

@@ -3,6 +3,7 @@
  * the round-area average built by Transforms.AverageBlur.
  */
 using PaintDotNet;
+using PaintDotNet.Effects;
 using PaintDotNet.IndirectUI;
 using PaintDotNet.PropertySystem;
 using System;
@@ -15,6 +16,12 @@ namespace Tortara.PaintDotNetEffects.Blurs
         private readonly SmartInt32Property _radius;
 
         private static Translator Translator { get; } = new("Tortara.PaintDotNetEffects.Blurs.Translations.xml");
+
+        public AverageBlurEffect()
+            : base(Translator.Get("Average Blur"), Properties.Resources.AverageBlurImage, Translator.Get("Blurs"), EffectFlags.Configurable)
+        {
+            _radius = new(Translator.Get("Radius")) { MaxValue = byte.MaxValue, DefaultValue = 5 };
+        }
 
         protected override Func<int, Func<int, ColorBgra>> LayerToRender
         {

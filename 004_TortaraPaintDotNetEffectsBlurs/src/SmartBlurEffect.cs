@@ -6,6 +6,7 @@
  * a function of x.
  */
 using PaintDotNet;
+using PaintDotNet.Effects;
 using PaintDotNet.IndirectUI;
 using PaintDotNet.PropertySystem;
 using System;
@@ -18,6 +19,13 @@ namespace Tortara.PaintDotNetEffects.Blurs
         private readonly SmartInt32Property _radius;
         private readonly SmartDoubleProperty _strength;
         private static Translator Translator { get; } = new("Tortara.PaintDotNetEffects.Blurs.Translations.xml");
+
+        public SmartBlurEffect()
+            : base(Translator.Get("Smart Blur"), Properties.Resources.SmartBlurImage, Translator.Get("Blurs"), EffectFlags.Configurable)
+        {
+            _radius = new(Translator.Get("Radius")) { MaxValue = byte.MaxValue, DefaultValue = 5 };
+            _strength = new(Translator.Get("Strength")) { MaxValue = 1, DefaultValue = 0.5 };
+        }
 
         protected override Func<int, Func<int, ColorBgra>> LayerToRender
         {

@@ -106,7 +106,7 @@ namespace Tortara.PaintDotNetEffects.DropShadow
                     {
                         return false;
                     }
-                    width = width - 63 + remainder;
+                    width = width - 64 + remainder;
                     current = ref Unsafe.Add(ref current, 1);
                 }
 

@@ -43,6 +43,20 @@ namespace Tortara.PaintDotNetEffects.DropShadow
         private int newOffsetX = int.MinValue;
         private int newOffsetY = int.MinValue;
 
+        /// <summary>
+        /// Blur plus widening stays within the byte that Algorithms.CalculateCircle takes.
+        /// </summary>
+        public DropShadowEffect()
+            : base(Translator.Get("Drop Shadow"), Properties.Resources.DropShadowImage, Translator.Get("Object"), EffectOptions)
+        {
+            _offsetX = new(Translator.Get("Offset X")) { MinValue = -1000, MaxValue = 1000, DefaultValue = 5 };
+            _offsetY = new(Translator.Get("Offset Y")) { MinValue = -1000, MaxValue = 1000, DefaultValue = 5 };
+            _wideningRadius = new(Translator.Get("Widening Radius")) { MaxValue = 127 };
+            _blurRadius = new(Translator.Get("Blur Radius")) { MaxValue = 127, DefaultValue = 5 };
+            _shadowColor = new(Translator.Get("Shadow Color"), true);
+            _keepOriginal = new(Translator.Get("Keep Original")) { DefaultValue = true };
+        }
+
         protected sealed override void OnRender(Rectangle[] renderRects, int startIndex, int length)
         {
             // A fully transparent shadow under a kept original leaves the image unchanged, so the
@@ -64,6 +78,24 @@ namespace Tortara.PaintDotNetEffects.DropShadow
                         if (IsCancelRequested) return;
                     }
                 }
+            }
+        }
+
+        /// <summary>
+        /// Columns whose bit is set in the row's opacity mask take the shadow layer, the others are
+        /// transparent; a kept original is blended over that.
+        /// </summary>
+        private unsafe void RenderLine(int y, int left, int width)
+        {
+            var dst = DstArgs.Surface.GetPointPointerUnchecked(left, y);
+            var mask = _opacityMask[y];
+            var source = _keepOriginal ? Source(y) : null;
+            var shadow = mask.IsRangeEmpty(left, width) ? null : _layerToRender(y);
+
+            for (int x = left; x < left + width; x++, dst++)
+            {
+                var pixel = shadow != null && mask[x] ? shadow(x) : default;
+                *dst = source != null ? AlphaBlend(source(x), pixel) : pixel;
             }
         }
 
@@ -144,7 +176,9 @@ namespace Tortara.PaintDotNetEffects.DropShadow
                 _opacityMask = new BitMask[srcSurface.Height];
 
                 // Partitioner.Create splits the row range into chunks [Item1, Item2). Each task
-                // fills its own array of row masks, so no locking is needed while scanning.
+                // fills its own array of row masks, so no locking is needed while scanning. A
+                // shadow moved off the image leaves no rows, which Partitioner.Create refuses.
+                if (!bounds.IsEmpty)
                 Parallel.ForEach(
                     source: Partitioner.Create(bounds.Top, bounds.Bottom),
                     parallelOptions: new ParallelOptions { MaxDegreeOfParallelism = Environment.ProcessorCount },

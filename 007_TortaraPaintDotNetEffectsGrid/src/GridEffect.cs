@@ -40,6 +40,14 @@ namespace Tortara.PaintDotNetEffects.Grid
             RenderingSchedule = EffectRenderingSchedule.DrawAndFinish
         };
 
+        public GridEffect()
+            : base(Translator.Get("Grid"), Properties.Resources.Grid, Translator.Get("Render"), EffectOptions)
+        {
+            _horizontalDistance = new(Translator.Get("Horizontal Distance")) { MaxValue = 1000, DefaultValue = 10 };
+            _verticalDistance = new(Translator.Get("Vertical Distance")) { MaxValue = 1000, DefaultValue = 10 };
+            _color = new(Translator.Get("Color"), true);
+        }
+
         /// <summary>
         /// Sets the color's default to the current primary color each time the properties are
         /// built, then returns them in this fixed order.
@@ -239,7 +247,7 @@ namespace Tortara.PaintDotNetEffects.Grid
                     // For h = 4 and rect.X = 6, 6 % 4 = 2 gives x1 = 2. Columns 6 and 7 are
                     // copied, and column 8 gets the color. x1 is set again on every row because
                     // the inner loop uses it up.
-                    int x1 = (rect.X == 0) ? 0 : (h - rect.X % h); // modulo can be slow, avoid it when possible
+                    int x1 = (rect.X % h == 0) ? 0 : (h - rect.X % h); // modulo can be slow, avoid it when possible
 
                     var src = (ColorBgra*)SrcArgs.Surface.GetPointPointerUnchecked(rect.X, y);
                     var dst = (ColorBgra*)DstArgs.Surface.GetPointPointerUnchecked(rect.X, y);
@@ -279,7 +287,7 @@ namespace Tortara.PaintDotNetEffects.Grid
 
                 for (int y = rect.Top; y < rect.Bottom; ++y)
                 {
-                    int x1 = (rect.X == 0) ? 0 : (h - rect.X % h); // modulo can be slow, avoid it when possible
+                    int x1 = (rect.X % h == 0) ? 0 : (h - rect.X % h); // modulo can be slow, avoid it when possible
 
                     var src = (ColorBgra*)SrcArgs.Surface.GetPointPointerUnchecked(rect.X, y);
                     var dst = (ColorBgra*)DstArgs.Surface.GetPointPointerUnchecked(rect.X, y);
@@ -328,7 +336,7 @@ namespace Tortara.PaintDotNetEffects.Grid
                     }
                     else
                     {
-                        int x1 = (rect.X == 0) ? 0 : (h - rect.X % h); // modulo can be slow, avoid it when possible
+                        int x1 = (rect.X % h == 0) ? 0 : (h - rect.X % h); // modulo can be slow, avoid it when possible
 
                         var src = (ColorBgra*)SrcArgs.Surface.GetPointPointerUnchecked(rect.X, y);
                         for (int x = rect.X; x < rect.Right; ++x)
@@ -382,7 +390,7 @@ namespace Tortara.PaintDotNetEffects.Grid
                     {
                         // Same countdown as in DrawAlphaBlendVerticalLines; src and dst were
                         // already placed at rect.X for this row above.
-                        int x1 = (rect.X == 0) ? 0 : (h - rect.X % h); // modulo can be slow, avoid it when possible
+                        int x1 = (rect.X % h == 0) ? 0 : (h - rect.X % h); // modulo can be slow, avoid it when possible
 
                         for (int x = rect.X; x < rect.Right; ++x)
                         {

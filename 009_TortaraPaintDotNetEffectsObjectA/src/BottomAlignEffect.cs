@@ -2,6 +2,7 @@
  * Finds the lowest row of the selection's bounds and the lowest row holding a non-transparent
  * pixel inside the selection, then shifts the content down by the gap.
  */
+using System;
 using System.Drawing;
 using PaintDotNet;
 using PaintDotNet.Effects;

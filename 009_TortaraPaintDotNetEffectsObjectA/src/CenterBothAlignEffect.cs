@@ -4,6 +4,7 @@
  * forward from the left edge for the first filled pixel, then backward from the right edge for the
  * last.
  */
+using System;
 using System.Drawing;
 using PaintDotNet;
 using PaintDotNet.Effects;

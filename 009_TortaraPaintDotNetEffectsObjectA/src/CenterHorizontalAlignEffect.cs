@@ -4,6 +4,7 @@
  * Each row is scanned forward from the left edge for its first filled pixel and backward from the
  * right edge for its last.
  */
+using System;
 using System.Drawing;
 using PaintDotNet;
 using PaintDotNet.Effects;

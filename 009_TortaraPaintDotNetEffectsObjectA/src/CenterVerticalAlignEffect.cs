@@ -4,6 +4,7 @@
  * bounds. Each scan rectangle is searched downward for its first filled row and upward for its
  * last, but only when it could extend the range found so far.
  */
+using System;
 using System.Drawing;
 using PaintDotNet;
 using PaintDotNet.Effects;

@@ -2,6 +2,7 @@
  * Finds the leftmost selection edge and the leftmost column holding a non-transparent pixel inside
  * the selection, then shifts the content left so that column meets the edge.
  */
+using System;
 using System.Drawing;
 using PaintDotNet;
 using PaintDotNet.Effects;

@@ -2,6 +2,7 @@
  * Finds the rightmost selection edge and the rightmost column holding a non-transparent pixel
  * inside the selection, then shifts the content right so that column sits just inside the edge.
  */
+using System;
 using System.Drawing;
 using PaintDotNet;
 using PaintDotNet.Effects;

@@ -2,6 +2,7 @@
  * Finds the topmost selection edge and the topmost row holding a non-transparent pixel inside the
  * selection, then shifts the content up so that row meets the edge.
  */
+using System;
 using System.Drawing;
 using PaintDotNet;
 using PaintDotNet.Effects;
