@@ -35,6 +35,4 @@ public struct ColorBgra
     /// Luma from 0 (black) to 1 (white).
     /// </summary>
     public double GetIntensity() => (0.114 * B + 0.587 * G + 0.299 * R) / 255.0;
-
-    public override string ToString() => "#" + Bgra.ToString("X8");
 }

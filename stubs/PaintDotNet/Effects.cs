@@ -80,7 +80,7 @@ public abstract class Effect
     public EffectCategory Category => GetType().GetCustomAttribute<EffectCategoryAttribute>()?.Category ?? EffectCategory.Effect;
     public EffectEnvironmentParameters EnvironmentParameters { get; set; }
     public IServiceProvider Services { get; set; }
-    public bool IsCancelRequested { get; set; }
+    public bool IsCancelRequested { get; }
 
     public void SetRenderInfo(EffectConfigToken parameters, RenderArgs dstArgs, RenderArgs srcArgs)
         => OnSetRenderInfo(parameters, dstArgs, srcArgs);

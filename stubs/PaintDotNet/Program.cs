@@ -38,7 +38,7 @@ public static class Program
             Console.Error.WriteLine("       apply <effects folder> \"<effect name>\" <in.png> <out.png> [setting=value ...] [--selection x,y,w,h]... [--primary #AARRGGBB] [--secondary #AARRGGBB]");
             return 2;
         }
-        catch (Exception e) when (e is ArgumentException or FormatException or InvalidCastException or OverflowException or IOException or InvalidOperationException)
+        catch (Exception e) when (e is ArgumentException or FormatException or InvalidCastException or OverflowException or IOException)
         {
             Console.Error.WriteLine(e.Message);
             return 1;

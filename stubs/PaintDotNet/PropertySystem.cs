@@ -22,8 +22,6 @@ public abstract class Property(string name, object defaultValue, bool readOnly)
         get => value;
         set
         {
-            if (ReadOnly)
-                throw new InvalidOperationException($"{Name} is read-only");
             Validate(value);
             this.value = value;
         }
@@ -70,14 +68,8 @@ public sealed class BooleanProperty(string name, bool defaultValue, bool readOnl
 public sealed class StringProperty(string name, string defaultValue, int maxLength, bool readOnly)
     : Property(name, defaultValue, readOnly)
 {
+    public int MaxLength { get; } = maxLength;
     public override Type ValueType => typeof(string);
-    public override string Range => $"up to {maxLength} characters";
-
-    protected override void Validate(object newValue)
-    {
-        if (((string)newValue).Length > maxLength)
-            throw new ArgumentOutOfRangeException(Name, newValue, $"{Name} takes {Range}");
-    }
 }
 
 public sealed class PropertyCollection(IEnumerable<Property> properties) : IEnumerable<Property>

@@ -79,7 +79,7 @@ public class CommonLibraryTests
         var pixel = ColorBgra.FromBgra(10, 200, 90, 33);
 
         var grey = Adjustments.AdditiveMonochrome(ColorBgra.White)(pixel);
-        Assert.True(grey.B == grey.G && grey.G == grey.R && Math.Abs(grey.R - (0.299 * 90 + 0.587 * 200 + 0.114 * 10)) <= 1, grey.ToString());
+        Assert.True(grey.B == grey.G && grey.G == grey.R && Math.Abs(grey.R - (0.299 * 90 + 0.587 * 200 + 0.114 * 10)) <= 1);
         Assert.Equal(33, grey.A);
         Assert.Equal(ColorBgra.FromBgra(0, 0, 0, 33), Adjustments.AdditiveMonochrome(ColorBgra.Black)(pixel));
         Assert.Equal(ColorBgra.FromBgra(255, 255, 255, 33), Adjustments.SubtractiveMonochrome(ColorBgra.White)(pixel));
