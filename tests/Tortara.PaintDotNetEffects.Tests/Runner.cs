@@ -27,20 +27,18 @@ internal static class Runner
         return surface;
     }
 
-    public static Surface Apply(Effect effect, Surface source, params string[] settingsAndSelection)
-        => Apply(effect, source, 0xff000000, 0xffffffff, settingsAndSelection);
-
     /// <summary>
-    /// "name=value" is a setting and "x,y,w,h" a selection rectangle.
+    /// "name=value" is a setting and "x,y,w,h" a selection rectangle; the colours are black and
+    /// white.
     /// </summary>
-    public static Surface Apply(Effect effect, Surface source, uint primary, uint secondary, params string[] settingsAndSelection)
+    public static Surface Apply(Effect effect, Surface source, params string[] settingsAndSelection)
     {
         var settings = settingsAndSelection.Where(s => s.Contains('='))
             .Select(s => new System.Collections.Generic.KeyValuePair<string, string>(s[..s.IndexOf('=')], s[(s.IndexOf('=') + 1)..]));
         var selection = settingsAndSelection.Where(s => !s.Contains('='))
             .Select(s => s.Split(',').Select(int.Parse).ToArray())
             .Select(n => new Rectangle(n[0], n[1], n[2], n[3])).ToArray();
-        return EffectRunner.Apply(effect, source, settings.ToList(), selection, ColorBgra.FromUInt32(primary), ColorBgra.FromUInt32(secondary));
+        return EffectRunner.Apply(effect, source, settings.ToList(), selection, ColorBgra.Black, ColorBgra.White);
     }
 }
 
