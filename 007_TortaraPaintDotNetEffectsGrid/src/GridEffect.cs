@@ -247,7 +247,7 @@ namespace Tortara.PaintDotNetEffects.Grid
                     // For h = 4 and rect.X = 6, 6 % 4 = 2 gives x1 = 2. Columns 6 and 7 are
                     // copied, and column 8 gets the color. x1 is set again on every row because
                     // the inner loop uses it up.
-                    int x1 = (rect.X % h == 0) ? 0 : (h - rect.X % h); // modulo can be slow, avoid it when possible
+                    int x1 = (rect.X % h == 0) ? 0 : (h - rect.X % h);
 
                     var src = (ColorBgra*)SrcArgs.Surface.GetPointPointerUnchecked(rect.X, y);
                     var dst = (ColorBgra*)DstArgs.Surface.GetPointPointerUnchecked(rect.X, y);
@@ -287,7 +287,7 @@ namespace Tortara.PaintDotNetEffects.Grid
 
                 for (int y = rect.Top; y < rect.Bottom; ++y)
                 {
-                    int x1 = (rect.X % h == 0) ? 0 : (h - rect.X % h); // modulo can be slow, avoid it when possible
+                    int x1 = (rect.X % h == 0) ? 0 : (h - rect.X % h);
 
                     var src = (ColorBgra*)SrcArgs.Surface.GetPointPointerUnchecked(rect.X, y);
                     var dst = (ColorBgra*)DstArgs.Surface.GetPointPointerUnchecked(rect.X, y);
@@ -336,7 +336,7 @@ namespace Tortara.PaintDotNetEffects.Grid
                     }
                     else
                     {
-                        int x1 = (rect.X % h == 0) ? 0 : (h - rect.X % h); // modulo can be slow, avoid it when possible
+                        int x1 = (rect.X % h == 0) ? 0 : (h - rect.X % h);
 
                         var src = (ColorBgra*)SrcArgs.Surface.GetPointPointerUnchecked(rect.X, y);
                         for (int x = rect.X; x < rect.Right; ++x)
@@ -390,7 +390,7 @@ namespace Tortara.PaintDotNetEffects.Grid
                     {
                         // Same countdown as in DrawAlphaBlendVerticalLines; src and dst were
                         // already placed at rect.X for this row above.
-                        int x1 = (rect.X % h == 0) ? 0 : (h - rect.X % h); // modulo can be slow, avoid it when possible
+                        int x1 = (rect.X % h == 0) ? 0 : (h - rect.X % h);
 
                         for (int x = rect.X; x < rect.Right; ++x)
                         {

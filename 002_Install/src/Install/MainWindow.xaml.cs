@@ -94,7 +94,7 @@ namespace Install
 
         private void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)
         {
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo((sender as System.Windows.Documents.Hyperlink).NavigateUri.ToString()) { UseShellExecute = true });
+            System.Diagnostics.Process.Start((sender as System.Windows.Documents.Hyperlink).NavigateUri.ToString());
             e.Handled = true;
         }
     }

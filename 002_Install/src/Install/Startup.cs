@@ -17,10 +17,10 @@ namespace Install
             if (Installer.ExistingInstallationInPdnFolder() &&
                 !new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator))
             {
-                // .NET gives no start info for a process it did not start, and "runas" needs the shell.
-                var info = new System.Diagnostics.ProcessStartInfo { UseShellExecute = true };
+                Uri assemblyUri = new Uri(Assembly.GetEntryAssembly().CodeBase);
+                var info = System.Diagnostics.Process.GetCurrentProcess().StartInfo;
                 info.Verb = "runas";
-                info.FileName = Environment.ProcessPath;
+                info.FileName = assemblyUri.IsFile ? assemblyUri.LocalPath + Uri.EscapeDataString(assemblyUri.Fragment) : assemblyUri.ToString();
                 System.Diagnostics.Process.Start(info);
                 return;
             }
