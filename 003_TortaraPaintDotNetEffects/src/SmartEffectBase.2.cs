@@ -167,7 +167,7 @@ namespace Tortara.PaintDotNetEffects
                                 // The expected document is a download root whose children are
                                 // version and then whatsnew, read in that order only.
                                 reader.ReadStartElement("download");
-                                if (reader.ReadToNextSibling("version"))
+                                if (reader.IsStartElement("version") || reader.ReadToNextSibling("version"))
                                 {
                                     var latestVersion = new Version(reader.ReadElementString("version"));
                                     // This compares against this library's assembly, not the
@@ -179,7 +179,7 @@ namespace Tortara.PaintDotNetEffects
                                     var actualVersion = new Version(attribute.Version);
                                     newVersion = actualVersion < latestVersion;
                                 }
-                                if (reader.ReadToNextSibling("whatsnew"))
+                                if (reader.IsStartElement("whatsnew") || reader.ReadToNextSibling("whatsnew"))
                                 {
                                     whatsnew = reader.ReadElementString("whatsnew").Trim();
                                 }
@@ -213,6 +213,7 @@ namespace Tortara.PaintDotNetEffects
                                     Process.Start(
                                         "http://effects.example/Downloads/PaintDotNetEffects.html");
                                 }
+                                window.ReleaseHandle();
                             }
                         }
                         catch (Exception)

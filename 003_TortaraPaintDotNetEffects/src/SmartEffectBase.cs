@@ -171,7 +171,7 @@ namespace Tortara.PaintDotNetEffects
                         reader.ReadStartElement("download");
                         bool newVersion = false;
 
-                        if (reader.ReadToNextSibling("version"))
+                        if (reader.IsStartElement("version") || reader.ReadToNextSibling("version"))
                         {
                             var readVersion = new Version(reader.ReadElementString("version"));
                             // A string that Version cannot parse throws, which ends the check
@@ -182,7 +182,7 @@ namespace Tortara.PaintDotNetEffects
                         if (!newVersion)
                             return;
 
-                        if (reader.ReadToNextSibling("whatsnew"))
+                        if (reader.IsStartElement("whatsnew") || reader.ReadToNextSibling("whatsnew"))
                         {
                             whatsNew = reader.ReadElementString("whatsnew").Trim();
                         }
@@ -212,6 +212,8 @@ namespace Tortara.PaintDotNetEffects
                     var shellService = Services.GetService<IShellService>();
                     shellService.LaunchUrl(window, WebsiteUri.ToString());
                 }
+
+                window.ReleaseHandle();
             }
             catch
             {

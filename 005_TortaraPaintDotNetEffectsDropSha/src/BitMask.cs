@@ -98,10 +98,14 @@ namespace Tortara.PaintDotNetEffects.DropShadow
                 var remainder = left & 63;
 
                 // When the start falls inside a word, that word is tested first: the mask covers
-                // bit remainder and every higher bit of it.
+                // bit remainder and the higher bits of it that the range reaches.
                 if (remainder != 0)
                 {
                     var mask = -1L << remainder;
+                    if (remainder + width < 64)
+                    {
+                        mask &= (1L << (remainder + width)) - 1L;
+                    }
                     if ((mask & (long)current) != 0)
                     {
                         return false;

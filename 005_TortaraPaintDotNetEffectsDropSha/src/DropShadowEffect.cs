@@ -178,7 +178,7 @@ namespace Tortara.PaintDotNetEffects.DropShadow
                 // Partitioner.Create splits the row range into chunks [Item1, Item2). Each task
                 // fills its own array of row masks, so no locking is needed while scanning. A
                 // shadow moved off the image leaves no rows, which Partitioner.Create refuses.
-                if (!bounds.IsEmpty)
+                if (bounds.Height > 0)
                 Parallel.ForEach(
                     source: Partitioner.Create(bounds.Top, bounds.Bottom),
                     parallelOptions: new ParallelOptions { MaxDegreeOfParallelism = Environment.ProcessorCount },

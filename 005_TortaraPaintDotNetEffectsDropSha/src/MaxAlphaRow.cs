@@ -38,7 +38,7 @@ public static unsafe class MaxAlphaRow
     /// Builds the alpha values of the row into an intermediate buffer with extra space before and after.
     /// Then applies the maximum between that buffer and the accumulator, adjusted with the corresponding offset.
     /// </summary>
-    public static byte[] ApplyMaxAlphaRow(Span<byte> accumulator, ColorBgra* row, int width, int radius)
+    public static void ApplyMaxAlphaRow(Span<byte> accumulator, ColorBgra* row, int width, int radius)
     {
         // The pool may return a longer array, but only the first radius * 2 + width bytes are
         // filled, and ApplyMax reads as many bytes as the accumulator holds, so the accumulator
@@ -47,7 +47,6 @@ public static unsafe class MaxAlphaRow
         FillBuffer(buffer, row, width, radius);
         ApplyMax(accumulator, buffer);
         ArrayPool<byte>.Shared.Return(buffer);
-        return buffer;
     }
 
     private static void FillBuffer(byte[] _buffer, ColorBgra* row, int width, int radius)

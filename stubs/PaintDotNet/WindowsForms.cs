@@ -16,6 +16,8 @@ public class NativeWindow : IWin32Window
     public IntPtr Handle { get; private set; }
 
     public void AssignHandle(IntPtr handle) => Handle = handle;
+
+    public void ReleaseHandle() => Handle = IntPtr.Zero;
 }
 
 public enum MessageBoxButtons { OK, YesNo }

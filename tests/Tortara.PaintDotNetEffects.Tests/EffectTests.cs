@@ -224,6 +224,7 @@ public class EffectTests
     public void DropShadowOffTheImageOrWithoutAlphaLeavesTheOriginal()
     {
         Assert.Equal(Pixels(Square()), Pixels(Shadow("Offset X=100")));
+        Assert.Equal(Pixels(Square()), Pixels(Shadow("Offset Y=20")));
         Assert.Equal(Pixels(Square()), Pixels(Shadow("Shadow Color=#000000FF")));
         Assert.Equal(0, CountVisible(Shadow("Shadow Color=#000000FF", "Keep Original=false")));
     }
@@ -239,6 +240,11 @@ public class EffectTests
         Assert.True(mask.IsRangeEmpty(1, 63));
         Assert.False(mask.IsRangeEmpty(1, 64));
         Assert.True(default(BitMask).IsRangeEmpty(0, 10));
+
+        var word = new BitMask(64);
+        word.MaskRange(10, 10);
+        Assert.True(word.IsRangeEmpty(2, 8));
+        Assert.False(word.IsRangeEmpty(2, 9));
     }
 
     private static Surface Grid(string color, int h, int v, params string[] selection)

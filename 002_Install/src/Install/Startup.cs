@@ -11,22 +11,22 @@ namespace Install
         [STAThread]
         internal static void Main()
         {
-            // Files already in the editor's own Effects folder get deleted during install, and
-            // that can need administrator rights. This relaunches the installer elevated and ends
-            // this instance.
-            if (Installer.ExistingInstallationInPdnFolder() &&
-                !new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator))
-            {
-                Uri assemblyUri = new Uri(Assembly.GetEntryAssembly().CodeBase);
-                var info = System.Diagnostics.Process.GetCurrentProcess().StartInfo;
-                info.Verb = "runas";
-                info.FileName = assemblyUri.IsFile ? assemblyUri.LocalPath + Uri.EscapeDataString(assemblyUri.Fragment) : assemblyUri.ToString();
-                System.Diagnostics.Process.Start(info);
-                return;
-            }
-
             try
             {
+                // Files already in the editor's own Effects folder get deleted during install, and
+                // that can need administrator rights. This relaunches the installer elevated and
+                // ends this instance; a relaunch that fails, or is declined, is logged as below.
+                if (Installer.ExistingInstallationInPdnFolder() &&
+                    !new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator))
+                {
+                    Uri assemblyUri = new Uri(Assembly.GetEntryAssembly().CodeBase);
+                    var info = System.Diagnostics.Process.GetCurrentProcess().StartInfo;
+                    info.Verb = "runas";
+                    info.FileName = assemblyUri.IsFile ? assemblyUri.LocalPath + Uri.UnescapeDataString(assemblyUri.Fragment) : assemblyUri.ToString();
+                    System.Diagnostics.Process.Start(info);
+                    return;
+                }
+
                 StartApp();
             }
             catch (Exception ex)

@@ -65,12 +65,14 @@ namespace Tortara.PaintDotNetEffects.Installer
 			{
 				if (MessageBox.Show(wnd, translator.Get("CR"), translator.Get("title"), MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1)==DialogResult.Yes)
 				{
+					wnd.ReleaseHandle();
 					Process.Start(installPath);
 					return;
 				}
 			}
 			else
 				MessageBox.Show(wnd, translator.Get("CNR"), translator.Get("title"), MessageBoxButtons.OK , MessageBoxIcon.Exclamation);
+			wnd.ReleaseHandle();
 		}
 	}
 }
