@@ -1,5 +1,0 @@
-using PaintDotNet;
-
-namespace Tortara.PaintDotNetEffects
-{
-}
