@@ -13,9 +13,9 @@ namespace Tortara.PaintDotNetEffects.DropShadow
         private uint[][] opacityMask;
         private const int MaxOpacity = 0xff;
         private Surface srcSurface;
-        private int newOffsetX;
-        private int newOffsetY;
-        private int newRadius;
+        private int maskOffsetX;
+        private int maskOffsetY;
+        private int maskRadius;
         private SmartInt32Property offsetX;
         private SmartInt32Property offsetY;
         private SmartInt32Property wideningRadius;
@@ -86,16 +86,16 @@ namespace Tortara.PaintDotNetEffects.DropShadow
             // The mask depends on the source surface, the combined radius and the offset, and is
             // rebuilt only when one of these changes.
             int radius = blurRadius + wideningRadius;
-            if (((SrcArgs.Surface != srcSurface) || (radius != newRadius)) || ((offsetX != newOffsetX) || (offsetY != newOffsetY)))
+            if (((SrcArgs.Surface != srcSurface) || (radius != maskRadius)) || ((offsetX != maskOffsetX) || (offsetY != maskOffsetY)))
             {
-                newOffsetX = offsetX;
-                newOffsetY = offsetY;
-                newRadius = radius;
+                maskOffsetX = offsetX;
+                maskOffsetY = offsetY;
+                maskRadius = radius;
                 srcSurface = SrcArgs.Surface;
                 Rectangle bounds = EnvironmentParameters.GetSelection(SrcArgs.Bounds).GetBoundsInt();
                 bounds.Inflate(radius, radius);
                 Rectangle rect2 = bounds;
-                rect2.Offset(-newOffsetX, -newOffsetY);
+                rect2.Offset(-maskOffsetX, -maskOffsetY);
                 // Covers both where source pixels sit and where their shift by the offset lands,
                 // clipped to the surface.
                 bounds = Rectangle.Union(bounds, rect2);
@@ -149,8 +149,8 @@ namespace Tortara.PaintDotNetEffects.DropShadow
             int right = bounds.Right;
             for (int y = start; y < end; y++)
             {
-                int sampleTop = (y == 0) ? 0 : Math.Max(0, (y - radius) + this.newOffsetY);
-                int sampleBottom = (y == (this.srcSurface.Height - 1)) ? y : Math.Min(this.srcSurface.Height - 1, (y + radius) + this.newOffsetY);
+                int sampleTop = (y == 0) ? 0 : Math.Max(0, (y - radius) + this.maskOffsetY);
+                int sampleBottom = (y == (this.srcSurface.Height - 1)) ? y : Math.Min(this.srcSurface.Height - 1, (y + radius) + this.maskOffsetY);
                 ColorBgra* ptr = (ColorBgra*) this.srcSurface.GetPointAddressUnchecked(bounds.Left, y);
                 for (int x = bounds.Left; x < right; x++)
                 {
@@ -158,8 +158,8 @@ namespace Tortara.PaintDotNetEffects.DropShadow
                     {
                         uint[] line = maskPart[y] ?? (maskPart[y] = new uint[size]);
                         line[x >> 5] |= 1u << x;
-                        int sampleLeft = (x == 0) ? 0 : Math.Max(0, (x - radius) + this.newOffsetX);
-                        int sampleRight = (x == (this.srcSurface.Width - 1)) ? x : Math.Min(this.srcSurface.Width - 1, (x + radius) + this.newOffsetX);
+                        int sampleLeft = (x == 0) ? 0 : Math.Max(0, (x - radius) + this.maskOffsetX);
+                        int sampleRight = (x == (this.srcSurface.Width - 1)) ? x : Math.Min(this.srcSurface.Width - 1, (x + radius) + this.maskOffsetX);
                         uint leftMask = 0xffffffff << sampleLeft;
                         // Keeps bits 0 to (sampleRight & 31) of the last word, e.g. sampleRight 37
                         // keeps bits 0 to 5.

@@ -39,9 +39,9 @@ namespace Tortara.PaintDotNetEffects.DropShadow
         /// int.MinValue marks that no mask has been built yet. These fields hold the radius and
         /// offsets the current mask was built for.
         /// </summary>
-        private int newRadius = int.MinValue;
-        private int newOffsetX = int.MinValue;
-        private int newOffsetY = int.MinValue;
+        private int maskRadius = int.MinValue;
+        private int maskOffsetX = int.MinValue;
+        private int maskOffsetY = int.MinValue;
 
         /// <summary>
         /// Blur plus widening stays within the byte that Algorithms.CalculateCircle takes.
@@ -151,21 +151,19 @@ namespace Tortara.PaintDotNetEffects.DropShadow
         {
             base.OnSetRenderInfo(newToken, dstArgs, srcArgs);
             srcSurface = srcArgs.Surface;
-            // This local shadows the field of the same name; the field, read as this.newRadius,
-            // holds the radius of the last rebuild.
             var newRadius = _blurRadius + _wideningRadius;
-            if (newRadius != this.newRadius || _offsetX != this.newOffsetX || _offsetY != this.newOffsetY)
+            if (newRadius != this.maskRadius || _offsetX != this.maskOffsetX || _offsetY != this.maskOffsetY)
             {
-                this.newOffsetX = _offsetX;
-                this.newOffsetY = _offsetY;
-                this.newRadius = newRadius;
+                this.maskOffsetX = _offsetX;
+                this.maskOffsetY = _offsetY;
+                this.maskRadius = newRadius;
                 // Bounds become the source area whose shadow can land in the selection: grown by
                 // the radius, moved back by the offset and clipped to the image. A 50x50 selection
                 // at (100,100) with radius 5 and offset (10,20) gives (85,75) at 60x60 before
                 // clipping.
                 var bounds = EnvironmentParameters.SelectionBounds;
                 bounds.Inflate(newRadius, newRadius);
-                bounds.Offset(-this.newOffsetX, -this.newOffsetY);
+                bounds.Offset(-this.maskOffsetX, -this.maskOffsetY);
                 bounds.Intersect(srcArgs.Bounds);
 
                 // Half-width per row offset for a disc of the combined radius; entry 0 is the
@@ -229,7 +227,7 @@ namespace Tortara.PaintDotNetEffects.DropShadow
                         for (int y = top; y < bottom; y++)
                         {
                             // yy is the destination row that the shadow of source row y lands on.
-                            var yy = y + newOffsetY;
+                            var yy = y + maskOffsetY;
 
                             var sourcePointer = srcSurface.GetRowPointerUnchecked(y);
                             // Only the columns inside bounds are scanned. Pointer differences from
@@ -255,8 +253,8 @@ namespace Tortara.PaintDotNetEffects.DropShadow
                                 var endOfLine = (int)(pStart - sourcePointer) - 1;
 
                                 // The run is moved to its shadow position by the X offset.
-                                startOfLine = startOfLine + newOffsetX;
-                                endOfLine = endOfLine + newOffsetX;
+                                startOfLine = startOfLine + maskOffsetX;
+                                endOfLine = endOfLine + maskOffsetX;
 
                                 // Each disc row widens the run by its half-width and clamps it to
                                 // the image: run 10..20 with offset 5 and half-width 3 gives
@@ -294,14 +292,14 @@ namespace Tortara.PaintDotNetEffects.DropShadow
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        private void MaskRange(BitMask[] localopacityMask, int y, int startRange, int endRange)
+        private void MaskRange(BitMask[] masks, int y, int startRange, int endRange)
         {
             // The uint cast rejects negative rows as well as rows past the end. A row's mask is
             // created only when first touched, which keeps untouched rows null for AllNull and the
             // merge step.
-            if ((uint)y < (uint)localopacityMask.Length)
+            if ((uint)y < (uint)masks.Length)
             {
-                ref var l = ref localopacityMask[y];
+                ref var l = ref masks[y];
                 if (l.IsNull)
                 {
                     l = new BitMask(srcSurface.Width);
