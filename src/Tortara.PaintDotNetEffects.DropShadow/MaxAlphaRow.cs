@@ -71,14 +71,14 @@ public static unsafe class MaxAlphaRow
                 // and 0x80 zeroes a lane. The first mask places pixels 0–3 in bytes 0–3 and the
                 // second places pixels 4–7 in bytes 4–7, so OR-ing them gives eight alphas in the
                 // low 64 bits.
-                var transparencyMask = Vector128.Create((byte)0x03, 0x07, 0x0B, 0x0F, 0x80, 0x80, 0x80, 0x80, 0x80, 0x80, 0x80, 0x80, 0x80, 0x80, 0x80, 0x80);
-                var maskMask = Vector128.Create((byte)0x80, 0x80, 0x80, 0x80, 0x03, 0x07, 0x0B, 0x0F, 0x80, 0x80, 0x80, 0x80, 0x80, 0x80, 0x80, 0x80);
+                var alphasToBytes0To3 = Vector128.Create((byte)0x03, 0x07, 0x0B, 0x0F, 0x80, 0x80, 0x80, 0x80, 0x80, 0x80, 0x80, 0x80, 0x80, 0x80, 0x80, 0x80);
+                var alphasToBytes4To7 = Vector128.Create((byte)0x80, 0x80, 0x80, 0x80, 0x03, 0x07, 0x0B, 0x0F, 0x80, 0x80, 0x80, 0x80, 0x80, 0x80, 0x80, 0x80);
                 do
                 {
                     var pixels1 = Sse2.LoadVector128((byte*)row);
                     var pixels2 = Sse2.LoadVector128((byte*)(row + 4));
-                    pixels1 = Ssse3.Shuffle(pixels1, transparencyMask);
-                    pixels2 = Ssse3.Shuffle(pixels2, maskMask);
+                    pixels1 = Ssse3.Shuffle(pixels1, alphasToBytes0To3);
+                    pixels2 = Ssse3.Shuffle(pixels2, alphasToBytes4To7);
                     Sse2.StoreScalar((ulong*)p, Sse2.Or(pixels1, pixels2).AsUInt64());
                     width -= 8;
                     row += 8;
