@@ -87,9 +87,9 @@ public sealed class CenterBothAlignEffect : AlignEffect
             // division.
             var bwidth = 2 * b.Left + b.Width;
             var owidth = 2 * _objectLeft + (1 + _objectRight - _objectLeft);
-            var theight = 2 * b.Top + b.Height;
+            var bheight = 2 * b.Top + b.Height;
             var oheight = 2 * _objectTop + (1 + _objectBottom - _objectTop);
-            return new((bwidth - owidth) / 2, (theight - oheight) / 2);
+            return new((bwidth - owidth) / 2, (bheight - oheight) / 2);
         }
     }
 }
