@@ -93,7 +93,7 @@ namespace Tortara.PaintDotNetEffects.Blurs
                         }
                     }
 
-                    Vector result = totalColor.ToVector() / (float)total;
+                    Vector result = totalColor.ToVector() / total;
                     return ColorBgra.FromUInt32(result.ToBgraUInt32());
                 };
             };

@@ -54,7 +54,7 @@ namespace Tortara.PaintDotNetEffects.Blurs
 
                     }
 
-                    Vector result = sum.ToVector() / (float)count;
+                    Vector result = sum.ToVector() / count;
                     return ColorBgra.FromUInt32(result.ToBgraUInt32());
                 };
             };

@@ -149,8 +149,8 @@ namespace Tortara.PaintDotNetEffects.Grid
 
                 for (int y = rect.Top; y < rect.Bottom; ++y)
                 {
-                    var src = (ColorBgra*)SrcArgs.Surface.GetPointPointerUnchecked(rect.X, y);
-                    var dst = (ColorBgra*)DstArgs.Surface.GetPointPointerUnchecked(rect.X, y);
+                    var src = SrcArgs.Surface.GetPointPointerUnchecked(rect.X, y);
+                    var dst = DstArgs.Surface.GetPointPointerUnchecked(rect.X, y);
                     // x only counts rect.Width pixels; src and dst are what actually move along
                     // the row.
                     for (int x = rect.Width; x > 0; --x)
@@ -210,8 +210,8 @@ namespace Tortara.PaintDotNetEffects.Grid
 
                 for (int y = rect.Top; y < rect.Bottom; ++y)
                 {
-                    var src = (ColorBgra*)SrcArgs.Surface.GetPointPointerUnchecked(rect.X, y);
-                    var dst = (ColorBgra*)DstArgs.Surface.GetPointPointerUnchecked(rect.X, y);
+                    var src = SrcArgs.Surface.GetPointPointerUnchecked(rect.X, y);
+                    var dst = DstArgs.Surface.GetPointPointerUnchecked(rect.X, y);
                     if (y % v == 0)
                     {
                         for (int x = rect.Width; x > 0; --x)
@@ -249,8 +249,8 @@ namespace Tortara.PaintDotNetEffects.Grid
                     // the inner loop uses it up.
                     int x1 = (rect.X % h == 0) ? 0 : (h - rect.X % h);
 
-                    var src = (ColorBgra*)SrcArgs.Surface.GetPointPointerUnchecked(rect.X, y);
-                    var dst = (ColorBgra*)DstArgs.Surface.GetPointPointerUnchecked(rect.X, y);
+                    var src = SrcArgs.Surface.GetPointPointerUnchecked(rect.X, y);
+                    var dst = DstArgs.Surface.GetPointPointerUnchecked(rect.X, y);
                     for (int x = rect.X; x < rect.Right; ++x)
                     {
                         if (x1 == 0)
@@ -289,8 +289,8 @@ namespace Tortara.PaintDotNetEffects.Grid
                 {
                     int x1 = (rect.X % h == 0) ? 0 : (h - rect.X % h);
 
-                    var src = (ColorBgra*)SrcArgs.Surface.GetPointPointerUnchecked(rect.X, y);
-                    var dst = (ColorBgra*)DstArgs.Surface.GetPointPointerUnchecked(rect.X, y);
+                    var src = SrcArgs.Surface.GetPointPointerUnchecked(rect.X, y);
+                    var dst = DstArgs.Surface.GetPointPointerUnchecked(rect.X, y);
                     for (int x = rect.X; x < rect.Right; ++x)
                     {
                         ColorBgra p = *src;
@@ -329,7 +329,7 @@ namespace Tortara.PaintDotNetEffects.Grid
                 {
                     // dst is taken once per row. The counter loop advances it, while a filled row
                     // reaches it through a span.
-                    var dst = (ColorBgra*)DstArgs.Surface.GetPointPointerUnchecked(rect.X, y);
+                    var dst = DstArgs.Surface.GetPointPointerUnchecked(rect.X, y);
                     if (y % v == 0)
                     {
                         new Span<ColorBgra>(dst, rect.Width).Fill(c);
@@ -338,7 +338,7 @@ namespace Tortara.PaintDotNetEffects.Grid
                     {
                         int x1 = (rect.X % h == 0) ? 0 : (h - rect.X % h);
 
-                        var src = (ColorBgra*)SrcArgs.Surface.GetPointPointerUnchecked(rect.X, y);
+                        var src = SrcArgs.Surface.GetPointPointerUnchecked(rect.X, y);
                         for (int x = rect.X; x < rect.Right; ++x)
                         {
                             if (x1 == 0)
@@ -375,8 +375,8 @@ namespace Tortara.PaintDotNetEffects.Grid
 
                 for (int y = rect.Top; y < rect.Bottom; ++y)
                 {
-                    var src = (ColorBgra*)SrcArgs.Surface.GetPointPointerUnchecked(rect.X, y);
-                    var dst = (ColorBgra*)DstArgs.Surface.GetPointPointerUnchecked(rect.X, y);
+                    var src = SrcArgs.Surface.GetPointPointerUnchecked(rect.X, y);
+                    var dst = DstArgs.Surface.GetPointPointerUnchecked(rect.X, y);
                     if (y % v == 0)
                     {
                         for (int x = rect.Width; x > 0; --x)

@@ -259,7 +259,7 @@ namespace Tortara.PaintDotNetEffects
             // Result alpha times 255: both alphas at 128 give 256 * 255 - 16384 = 48896. The front
             // share f is then 32640 / 48896, about 0.668.
             uint combinedA = (frontA + backA) * 255 - frontA * backA;
-            float f = (float)(frontA * 255u) / (float)combinedA;
+            float f = (float)(frontA * 255u) / combinedA;
 
             var f2 = new Vector(front);
             var b2 = new Vector(back);
