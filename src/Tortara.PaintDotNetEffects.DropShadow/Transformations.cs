@@ -21,7 +21,7 @@ namespace Tortara.PaintDotNetEffects.DropShadow
                 return delegate(int x) {
                     ColorBgra front = frontLayerY(x);
                     int frontOpacity = front.A;
-                    if (frontOpacity == 0xff)
+                    if (frontOpacity == MaxOpacity)
                     {
                         return front;
                     }
@@ -38,7 +38,7 @@ namespace Tortara.PaintDotNetEffects.DropShadow
                         // The back contributes alpha scaled by what the front leaves uncovered,
                         // e.g. front 128 over back 255 gives 127*255/255 = 127, so the combined
                         // alpha is 255.
-                        double backCoef = ((0xff - frontOpacity) * backOpacity) / 255.0;
+                        double backCoef = ((MaxOpacity - frontOpacity) * backOpacity) / 255.0;
                         double frontCoef = frontOpacity;
                         double combinedAlpha = frontCoef + backCoef;
                         frontCoef /= combinedAlpha;
@@ -148,7 +148,7 @@ namespace Tortara.PaintDotNetEffects.DropShadow
                 return delegate(int x) {
                     // A fully opaque pixel cannot grow, so the search is skipped.
                     byte newAlpha = sources[radiusFloor](x).A;
-                    if (newAlpha != 0xff)
+                    if (newAlpha != MaxOpacity)
                     {
                         for (int dy = -radiusFloor; dy <= radiusFloor; dy++)
                         {
@@ -161,7 +161,7 @@ namespace Tortara.PaintDotNetEffects.DropShadow
                                     newAlpha = alpha;
                                     // Once 255 is reached no neighbour can beat it, so the inner,
                                     // outer and row loops all stop.
-                                    if (newAlpha == 0xff)
+                                    if (newAlpha == MaxOpacity)
                                     {
                                         break;
                                     }
@@ -175,7 +175,7 @@ namespace Tortara.PaintDotNetEffects.DropShadow
                                 if (alpha > newAlpha)
                                 {
                                     newAlpha = alpha;
-                                    if (newAlpha == 0xff)
+                                    if (newAlpha == MaxOpacity)
                                     {
                                         break;
                                     }
@@ -184,14 +184,14 @@ namespace Tortara.PaintDotNetEffects.DropShadow
                                 if (alpha > newAlpha)
                                 {
                                     newAlpha = alpha;
-                                    if (newAlpha == 0xff)
+                                    if (newAlpha == MaxOpacity)
                                     {
                                         break;
                                     }
                                 }
                                 k++;
                             }
-                            if (newAlpha == 0xff)
+                            if (newAlpha == MaxOpacity)
                             {
                                 break;
                             }
@@ -215,7 +215,7 @@ namespace Tortara.PaintDotNetEffects.DropShadow
             Layer cachedLayer = null;
             if (deltaX == 0)
             {
-                if (opacity == 0xff)
+                if (opacity == MaxOpacity)
                 {
                     return cachedNoDeltaXNoOpacityLayer ?? (cachedNoDeltaXNoOpacityLayer = new Layer(delegate(int y) {
                         Func<int, ColorBgra> sourcey = source(y - deltaY);
@@ -234,12 +234,12 @@ namespace Tortara.PaintDotNetEffects.DropShadow
                         ColorBgra returnValue = localColor;
                         // The integer product truncates, e.g. alpha 200 at opacity 128 gives
                         // 25600/255 = 100.
-                        returnValue.A = (byte) ((sourcey(x).A * opacity) / 0xff);
+                        returnValue.A = (byte) ((sourcey(x).A * opacity) / MaxOpacity);
                         return returnValue;
                     };
                 }));
             }
-            if (opacity == 0xff)
+            if (opacity == MaxOpacity)
             {
                 return cachedNoOpacityLayer ?? (cachedNoOpacityLayer = new Layer(delegate(int y) {
                     Func<int, ColorBgra> sourcey = source(y - deltaY);
@@ -256,7 +256,7 @@ namespace Tortara.PaintDotNetEffects.DropShadow
                 ColorBgra localColor = color;
                 return delegate(int x) {
                     ColorBgra returnValue = localColor;
-                    returnValue.A = (byte) ((sourcey(x - deltaX).A * opacity) / 0xff);
+                    returnValue.A = (byte) ((sourcey(x - deltaX).A * opacity) / MaxOpacity);
                     return returnValue;
                 };
             }));
