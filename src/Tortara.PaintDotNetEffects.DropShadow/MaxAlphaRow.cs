@@ -214,8 +214,7 @@ public static unsafe class MaxAlphaRow
                 // so every lane holds the overall maximum.
                 var a8 = Sse2.Max(a.GetLower(), a.GetUpper());
                 var a4 = Sse2.Max(a8, Sse2.Shuffle(a8.AsUInt32(), 0b_10_11_00_01).AsByte());
-                var maxAlpha = Sse2.Max(a4, Sse2.Shuffle(a4.AsUInt32(), 0b_01_00_11_10).AsByte()).GetElement(3);
-                return maxAlpha;
+                return Sse2.Max(a4, Sse2.Shuffle(a4.AsUInt32(), 0b_01_00_11_10).AsByte()).GetElement(3);
             }
         }
         else if (Sse2.IsSupported)

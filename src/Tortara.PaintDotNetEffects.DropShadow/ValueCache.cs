@@ -58,8 +58,7 @@ namespace Tortara.PaintDotNetEffects.DropShadow
             {
                 case 0:
                     // all good, we're the first one, no-one race with us.
-                    var value = _valueFactory(index);
-                    item.Value = value;
+                    item.Value = _valueFactory(index);
                     item.Status = 2;
                     break;
                 case 1:
